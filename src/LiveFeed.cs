@@ -365,7 +365,7 @@ public static class LiveFeed
 
     // ------- lectura del escenario -------
 
-    private static VisualElement? Root()
+    internal static VisualElement? Root()
     {
         // Only the document named "MainUIDocument" counts as the main screen.
         foreach (var d in UnityEngine.Object.FindObjectsOfType<UIDocument>())
@@ -374,7 +374,7 @@ public static class LiveFeed
         return null;
     }
 
-    private static VisualElement? FindName(VisualElement e, string n)
+    internal static VisualElement? FindName(VisualElement e, string n)
     {
         if (e.name == n) return e;
         for (int i = 0; i < e.childCount; i++)
@@ -399,7 +399,7 @@ public static class LiveFeed
     }
 
     // Visible = él y todos sus ancestros con algo para mostrar (los paneles ocultos llegan a ancho 0)
-    private static bool Shown(VisualElement e)
+    internal static bool Shown(VisualElement e)
     {
         for (var p = e; p != null; p = p.parent)
             if (p.resolvedStyle.display == DisplayStyle.None) return false;
@@ -1327,7 +1327,7 @@ public static class LiveFeed
         return null;
     }
 
-    private static bool Pulsar(VisualElement e)
+    internal static bool Pulsar(VisualElement e)
     {
         for (var p = e; p != null; p = p.parent)
         {
