@@ -692,7 +692,7 @@ public static class LiveFeed
         var pv = FindName(root, "pitchStatsView");
         bool pvShown = pv != null && Shown(pv);
 
-        string mapasJ = "", vistasJ = "";
+        string mapasJ = Mapas(root), vistasJ = Ciclo(root, pvShown);
 
         var allBanq = Banquillo(root);
         // Barra de eventos, webhook y publicación en directo
@@ -1708,6 +1708,18 @@ public static class LiveFeed
                     Diff(_riv, l, "R", min);
                     _riv = l;
                     _rivJ = JsonBarra(l, "");
+                }
+            }
+            // Cada 45 s se pulsa el botón de la barra para ver al rival; sus bloques quedan ocultos
+            // mientras tanto. No en el primer tick de un partido nuevo: Tick aún no ha reiniciado la barra.
+            if (_own != null && ctl && !overview && _shot == 0 && now >= _rsNext && _matchKey == _hs + "|" + _as)
+            {
+                var tg = LiveBtn(root, "mc-toggle-own");
+                if (tg != null && Pulsar(tg))
+                {
+                    _bars = new List<VisualElement>();
+                    FindAll(root, "BindingRoot_SquadOverviewPlayerBlock", _bars);
+                    _barHide = true; _rs = 1; _rsAt = now;
                 }
             }
             RivalShot(root, ctl, overview, minute);

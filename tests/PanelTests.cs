@@ -49,19 +49,22 @@ public class PanelTests
     [Fact]
     public void SondasSoloConDebug()
     {
+        // Sin mc-dug-button el plugin no mueve los menús por su cuenta
         var p = Juego.Partido("Racing Alto", "Sporting Bajo", controles: true);
+        p.Buscar("mc-dug-button")!.RemoveFromHierarchy();
         var dbg = Path.Combine(Juego.Traza, "debug.txt");
         File.Delete(dbg);
-        Assert.Equal(404, Juego.Get("/press?n=mc-toggle-own").code);
+        Assert.Equal(404, Juego.Get("/press?n=stats-button").code);
         Assert.Equal(404, Juego.Get("/menu?o=0&i=3").code);
         Juego.Cuadros(1);
-        Assert.False(p.BarraRival);
+        Assert.Null(p.Buscar("StatsTile"));
+        Assert.Null(p.Buscar("MenuItems"));
         File.WriteAllText(dbg, "");
         try
         {
-            Assert.Equal((200, "ok mc-toggle-own"), Juego.Get("/press?n=mc-toggle-own"));
+            Assert.Equal((200, "ok stats-button"), Juego.Get("/press?n=stats-button"));
             Juego.Cuadros(0.6);
-            Assert.True(p.BarraRival);
+            Assert.NotNull(p.Buscar("StatsTile"));
             Assert.Equal((200, "ok 0,3"), Juego.Get("/menu?o=0&i=3"));
             Juego.Cuadros(0.6);
             Assert.NotNull(p.Buscar("AwayTeamFormationAdaptive"));
