@@ -1941,6 +1941,38 @@ public static class LiveFeed
 
     private static void DiscordTick(bool live, string homeFull, string awayFull, int gl, int gv, double minute)
     {
+        float now = Time.unscaledTime;
+        if (live)
+        {
+            _homeName = homeFull; _awayName = awayFull; _scL = gl; _scV = gv;
+            _maxMin = Math.Max(_maxMin, minute); _offSince = -1;
+            // Goles y rojas, una vez cada uno; el gol sin goleador espera 45 s, como en VivoJson
+            foreach (var e in _evd)
+            {
+                if ((e.tipo != "gol" && e.tipo != "roja") || _posted.Contains(e)) continue;
+                if (e.tipo == "gol" && e.jug == "" && now - e.at < 45f) continue;
+                string lado = LadoDe(e);
+                if (lado == "") continue;
+                string club = lado == "L" ? _homeName : _awayName, jug = e.jug == "?" ? "" : e.jug;
+                string txt = e.tipo == "gol"
+                    ? $"⚽ {e.min} {club}: gol{(jug != "" ? " de " + jug : "")}{(e.txt != "" ? " (" + e.txt + ")" : "")}. {Marcador()}"
+                    : $"🟥 {e.min} {club}: roja a {jug}";
+                _posted.Add(e);
+                // Un texto ya enviado no se repite; uno nuevo del mismo evento corrige su mensaje
+                if (_msgTxt.TryGetValue(e, out var ya) && ya == txt) continue;
+                _msgTxt[e] = txt;
+                Discord(txt, e);
+            }
+            // Descanso: sin reloj con el partido en pantalla, entre el 45' y el 85'
+            if (!_htSent && minute < 0 && _maxMin >= 45 && _maxMin < 85) { _htSent = true; Discord("⏸️ Descanso. " + Marcador()); }
+        }
+        else if (_offSince < 0) _offSince = now;
+        // Final: pasado el 85', sin reloj o con el partido fuera de pantalla más de 10 s
+        if (!_finalSent && _maxMin >= 85 && ((live && minute < 0) || (!live && _offSince >= 0 && now - _offSince > 10f)))
+        {
+            _finalSent = true;
+            Discord("🏁 Final. " + Marcador());
+        }
     }
 
     private static void ResetDiscord()
@@ -2101,6 +2133,31 @@ public static class LiveFeed
 
     private static void VivoTick(bool live, string homeFull, string awayFull, int gl, int gv, double minute)
     {
+        if (!VivoActivo()) return;
+        float now = Time.unscaledTime;
+        // El servidor rechazó la última petición: 60 s de pausa
+        if (_vivoEstado != "" && _vivoEstado != "publicando" && _vivoEstado != "sin_conexion")
+        {
+            _vivoPausa = now + 60f; _vivoEstado = "";
+        }
+        if (live)
+        {
+            _vivoLive = true; _vivoOff = -1;
+            // Si las insignias solo dieron las abreviaturas, los nombres largos de NombresLargos
+            _vivoH = homeFull == _cortoL && _largoL != "" ? _largoL : homeFull;
+            _vivoA = awayFull == _cortoV && _largoV != "" ? _largoV : awayFull;
+            _vivoGl = gl; _vivoGv = gv; _vivoMax = Math.Max(_vivoMax, minute);
+            if (now - _vivoAt < 10f || now < _vivoPausa) return;
+            var js = VivoJson(_vivoH, _vivoA, gl, gv, MinTxt(minute), false);
+            if (js == _vivoUlt) return;
+            _vivoAt = now; _vivoUlt = js;
+            VivoEnviar(js);
+        }
+        else if (_vivoLive)
+        {
+            if (_vivoOff < 0) _vivoOff = now;
+            else if (now - _vivoOff > 30f) VivoFinal();
+        }
     }
 
     // Resultado final, si el partido se publicó y llegó al menos al 85'

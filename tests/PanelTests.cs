@@ -44,6 +44,9 @@ public class PanelTests
         Assert.Contains("Label #time \"05:00\"", dump.body);
         Assert.Equal((200, "ok"), Juego.Get("/rival"));
         Assert.Equal((404, "no encontrado"), Juego.Get("/nada"));
+        var r = new HttpClient().GetAsync("http://127.0.0.1:8765/").Result;
+        Assert.Equal("text/html", r.Content.Headers.ContentType!.MediaType);
+        Assert.Contains("fetch(\"/data\"", r.Content.ReadAsStringAsync().Result);
     }
 
     [Fact]
