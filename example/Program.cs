@@ -55,7 +55,7 @@ Hasta(t0 = 2);
 Parte(0, 47);
 p.Reloj(""); p.Descuento(""); Console.WriteLine("Descanso");
 Hasta(t0 += 10);
-Parte(45, 93);
+Parte(46, 93);
 p.Reloj(""); p.Descuento(""); Console.WriteLine("Final del partido");
 Hasta(t0 += 15);
 p.Cerrar(); Console.WriteLine("Pantalla de partido cerrada");

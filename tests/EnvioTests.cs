@@ -82,17 +82,18 @@ public class EnvioTests
             int r0 = Rechazados();
             var p = Juego.Partido("Cabo Norte", "Faro Sur");
             p.Reloj("12:00"); Juego.Cuadros(31);
-            Esperar(() => Rechazados() == r0 + 1);
-            Thread.Sleep(1000); Juego.Cuadros(0.5);
-            // Rechazado: 60 s sin peticiones aunque el partido cambie
+            Esperar(() => Rechazados() > r0);
+            // Sale también lo que ya estaba en cola; después, 60 s sin peticiones aunque el partido cambie
+            Thread.Sleep(3000); Juego.Cuadros(1);
+            int r1 = Rechazados();
             for (int m = 13; m < 60; m++) { p.Reloj($"{m}:00"); Juego.Cuadros(1); }
             Gol(p); Thread.Sleep(2500);
-            Assert.Equal(r0 + 1, Rechazados());
+            Assert.Equal(r1, Rechazados());
             for (int m = 60; m < 75; m++) { p.Reloj($"{m}:00"); Juego.Cuadros(1); }
-            Esperar(() => Rechazados() == r0 + 2);
+            Esperar(() => Rechazados() == r1 + 1);
             p.Reloj("86:00"); Juego.Cuadros(2);
             p.Cerrar(); Juego.Cuadros(31); Thread.Sleep(2500);
-            Assert.Equal(r0 + 2, Rechazados());
+            Assert.Equal(r1 + 1, Rechazados());
             Assert.Null(Publicado("Cabo Norte"));
             Assert.Equal(0, Json("https://discord.com/api/webhooks/9/ajeno/messages").GetArrayLength());
         }

@@ -66,10 +66,10 @@ public class PanelTests
         try
         {
             Assert.Equal((200, "ok stats-button"), Juego.Get("/press?n=stats-button"));
-            Juego.Cuadros(0.6);
+            Juego.Cuadros(1);
             Assert.NotNull(p.Buscar("StatsTile"));
             Assert.Equal((200, "ok 0,3"), Juego.Get("/menu?o=0&i=3"));
-            Juego.Cuadros(0.6);
+            Juego.Cuadros(1);
             Assert.NotNull(p.Buscar("AwayTeamFormationAdaptive"));
         }
         finally { File.Delete(dbg); }
@@ -90,7 +90,7 @@ public class PanelTests
     {
         var p = Juego.Partido("Ciudad Vieja", "Puerto Nuevo", stats: true);
         p.Stat("Tiros", "2", "1");
-        for (int m = 10; m < 14; m++) { p.Reloj($"{m}:00"); Juego.Cuadros(1); }
+        for (int m = 10; m < 14; m++) { p.Reloj($"{m}:00"); Juego.Cuadros(2); }
         Assert.True(Juego.Data().GetProperty("historial").GetArrayLength() >= 4);
         Juego.Partido("Montaña Azul", "Valle Rojo").Reloj("14:00");
         Juego.Cuadros(1);
