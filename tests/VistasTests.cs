@@ -34,7 +34,7 @@ public class VistasTests
         // En la vista general el ciclo no abre nada
         var q = Juego.Partido("Lago Azul", "Río Verde", controles: true);
         q.Resumen(true);
-        for (int i = 0; i < 20; i++) { Juego.Cuadros(0.5); Assert.Null(q.Buscar("MenuBody")!.childCount > 0 ? "tarjeta" : null); }
+        for (int i = 0; i < 20; i++) { Juego.Cuadros(0.5); Assert.Equal(0, q.Buscar("MenuBody")!.childCount); }
         Assert.Equal(0, Juego.Data().GetProperty("vistas").GetArrayLength());
     }
 

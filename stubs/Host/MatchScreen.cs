@@ -36,7 +36,7 @@ public class MatchScreen
     public MatchScreen(string local, string visitante, string[] propios, string[] rivales, string competicion = "Liga de Prueba")
     {
         Local = local; Visitante = visitante;
-        Propios = Lista(propios, 1); Rivales = Lista(rivales, 1);
+        Propios = Lista(propios); Rivales = Lista(rivales);
         _root = Doc.rootVisualElement;
         var sb = El("scorebar"); _root.Add(sb);
         sb.Add(_time = L("time", "00:00"));
@@ -119,10 +119,10 @@ public class MatchScreen
     }
 
     // ---- interior ----
-    private static List<Jugador> Lista(string[] noms, int n0)
+    private static List<Jugador> Lista(string[] noms)
     {
         var l = new List<Jugador>();
-        for (int i = 0; i < noms.Length; i++) l.Add(new Jugador { Nombre = noms[i], Num = (n0 + i).ToString() });
+        for (int i = 0; i < noms.Length; i++) l.Add(new Jugador { Nombre = noms[i], Num = (1 + i).ToString() });
         return l;
     }
 
