@@ -685,6 +685,19 @@ public static class LiveFeed
         OverviewStats(root, sb_ov, cur_ov);
         if (sb_ov.Length > 0) { stats = sb_ov; cur = cur_ov; }
 
+        // Partido nuevo o reloj que retrocede: se reinicia todo
+        string mkey = cortoL + "|" + cortoV;
+        // Reset on a new pair of abbreviations, or when the clock drops more than two minutes
+        // below the last history point. For example, last 88.5 and now 3.0 means a new match
+        // between the same clubs.
+        if (mkey != _matchKey || (mins>=0 && mins < _lastHistMin-2))
+        {
+            // ResetVivo goes first because it sends the final result of the old match, using the
+            // goals and names not yet cleared.
+            ResetVivo(); History.Clear(); _vistas.Clear(); _formCache.Clear(); ResetBarra(); ResetDiscord();
+            _cycPend=null;
+            _matchKey = mkey; _lastHistMin = -1;
+        }
         // Abreviatura por club para casar los eventos del juego con L/V
         _hs = cortoL ?? ""; _as = cortoV ?? "";
         // Formaciones
@@ -774,19 +787,6 @@ public static class LiveFeed
                .Append(Shown(pg) ? "true" : "false").Append(",\"texts\":[").Append(arr).Append("]}");
         }
 
-        // Partido nuevo o reloj que retrocede: se reinicia todo
-        string mkey = cortoL + "|" + cortoV;
-        // Reset on a new pair of abbreviations, or when the clock drops more than two minutes
-        // below the last history point. For example, last 88.5 and now 3.0 means a new match
-        // between the same clubs.
-        if (mkey != _matchKey || (mins>=0 && mins < _lastHistMin-2))
-        {
-            // ResetVivo goes last of the three because it first sends the final result of the old
-            // match, using the goals and names not yet cleared.
-            History.Clear(); _vistas.Clear(); _formCache.Clear(); ResetBarra(); ResetDiscord(); ResetVivo();
-            _cycPend=null;
-            _matchKey = mkey; _lastHistMin = -1;
-        }
         // Add a history point at most every half minute, and only when the clock is running and at
         // least one stat could be parsed.
         if (mins >= 0 && cur.Count > 0 && (mins - _lastHistMin >= 0.5 || _lastHistMin < 0))
@@ -1711,8 +1711,8 @@ public static class LiveFeed
                 }
             }
             // Cada 45 s se pulsa el botón de la barra para ver al rival; sus bloques quedan ocultos
-            // mientras tanto. No en el primer tick de un partido nuevo: Tick aún no ha reiniciado la barra.
-            if (_own != null && ctl && !overview && _shot == 0 && now >= _rsNext && _matchKey == _hs + "|" + _as)
+            // mientras tanto.
+            if (_own != null && ctl && !overview && _shot == 0 && now >= _rsNext)
             {
                 var tg = LiveBtn(root, "mc-toggle-own");
                 if (tg != null && Pulsar(tg))
@@ -1885,15 +1885,18 @@ public static class LiveFeed
         // since the main player would be on the other side from the goal.
         if (string.IsNullOrEmpty(p1) || iconos.IndexOf("goal", StringComparison.OrdinalIgnoreCase) < 0) return;
         if (iconos.Contains("own")) return;
-        int m = RelMin(min.Replace("+", "") + "|");
+        // Added time counts on: "90+3'" is the 93rd minute, as the scoreboard clock shows it.
+        var ad = Regex.Match(min, @"(\d+)'?\+(\d+)");
+        int m = ad.Success ? int.Parse(ad.Groups[1].Value) + int.Parse(ad.Groups[2].Value) : RelMin(min + "|");
         if (m < 0) { var mm = Regex.Match(min, @"\d+"); if (mm.Success) m = int.Parse(mm.Value); }
-        Ev? hit = null;
+        Ev? hit = null; int dist = 3;
         foreach (var e in _evd)
         {
-            if (e.tipo != "gol" || e.lado != lado) continue;
+            // A goal already named by another official incident is not taken again.
+            if (e.tipo != "gol" || e.lado != lado || (e.oficial && e.jug != p1)) continue;
             int em = RelMin(e.min + "|");
-            // Match the scoreboard goal on the same side within two minutes of the incident.
-            if (em >= 0 && m >= 0 && Math.Abs(em - m) <= 2) { hit = e; break; }
+            // Match the closest scoreboard goal on the same side within two minutes of the incident.
+            if (em >= 0 && m >= 0 && Math.Abs(em - m) < dist) { hit = e; dist = Math.Abs(em - m); }
         }
         string asis = p2 != "" ? "Asist. " + p2 : "";
         if (hit == null)
@@ -2178,11 +2181,12 @@ public static class LiveFeed
         VivoFinal();
         _vivoPublico = false;
         _vivoLive = false;
+        // With the final just queued, the new match waits 10 s so its first payload doesn't replace it.
+        _vivoAt = _vivoFinSent ? Time.unscaledTime : -100f;
         _vivoFinSent = false;
         _vivoMax = -1;
         _vivoEstado = "";
         _vivoUlt = "";
-        _vivoAt = -100f;
         _competicion = "";
     }
 

@@ -67,6 +67,16 @@ public class EnvioTests
             Assert.False(Publicado("Bahía Alta")!.Value.GetProperty("fin").GetBoolean());
             p.Cerrar(); Juego.Cuadros(31);
             Esperar(() => Publicado("Bahía Alta")!.Value.GetProperty("fin").GetBoolean());
+            // Un partido nuevo sin pasar por otra pantalla: el final del anterior sale con su gol
+            p = Juego.Partido("Isla Mayor", "Monte Menor");
+            p.Reloj("12:00"); Juego.Cuadros(11);
+            Gol(p);
+            p.Reloj("86:00"); Juego.Cuadros(11);
+            Esperar(() => Publicado("Isla Mayor") is { } x && x.S("minuto") == "87'");
+            Juego.Partido("Río Claro", "Llano Seco").Reloj("01:00"); Juego.Cuadros(1);
+            Esperar(() => Publicado("Isla Mayor")!.Value.GetProperty("fin").GetBoolean());
+            var fin = Publicado("Isla Mayor")!.Value;
+            Assert.Equal((1, "Gómez"), (fin.GetProperty("gl").GetInt32(), fin.GetProperty("eventos")[0].S("jugador")));
         }
         finally { File.Delete(ClaveTxt); }
     }

@@ -86,5 +86,12 @@ public class VistasTests
         p.Incidencia("13'", true, "Mora", "Campos"); Juego.Cuadros(1);
         var gol = Lista(Juego.Data(), "evDer")[0];
         Assert.Equal(("Mora", "Asist. Campos"), (gol.S("jugador"), gol.S("txt")));
+        // Otro gol local un minuto después y uno en el añadido: cada incidencia nombra el suyo
+        p.Reloj("13:30"); p.Gol(true); Juego.Cuadros(1);
+        p.Incidencia("14'", true, "Soler"); Juego.Cuadros(2);
+        p.Reloj("92:30"); p.Gol(true); Juego.Cuadros(1);
+        p.Incidencia("90+3'", true, "Pardo"); Juego.Cuadros(2);
+        var goles = Lista(Juego.Data(), "evDer").Where(e => e.S("tipo") == "gol").Select(e => (e.S("min"), e.S("jugador")));
+        Assert.Equal(new[] { ("13'", "Mora"), ("14'", "Soler"), ("93'", "Pardo") }, goles);
     }
 }
