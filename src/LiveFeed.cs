@@ -201,7 +201,7 @@ public static class LiveFeed
         _cbCache = cbs;
         bool wantHide = onMaps && ctl && !overview;
         _hideNow = wantHide;
-        foreach (var cb in cbs) { try { HideEl(cb, onMaps && ctl && !overview); } catch { } }
+        foreach (var cb in cbs) { try { HideEl(cb, wantHide); } catch { } }
 
         // Without the dugout button there are no match controls to drive. On the overview the
         // cycle would cover what the player is looking at. In both cases any pending view is
@@ -254,11 +254,10 @@ public static class LiveFeed
                 // Con datos se guarda; a los 14 s sin ellos se da por perdida
                 if (got || now - _cycOpen > 14.0f)
                 {
-                    string got2 = pj;
                     // Keyed by "own,index", so each of the six view types keeps only its newest
                     // reading. For example, key "0,2" is always replaced by the next rival reading
                     // of menu index 2.
-                    if (got) _vistas[_cycPend!] = $"{{\"o\":{_cycPo},\"i\":{_cycPi},\"t\":{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},\"mapas\":[{got2}],\"form\":[{fm}]}}";
+                    if (got) _vistas[_cycPend!] = $"{{\"o\":{_cycPo},\"i\":{_cycPi},\"t\":{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},\"mapas\":[{pj}],\"form\":[{fm}]}}";
                     // The card is closed even when the view timed out. Otherwise it would stay
                     // open on top of the match.
                     CerrarTarjeta(root);
@@ -569,7 +568,7 @@ public static class LiveFeed
             var ce = EventBase<ClickEvent>.GetPooled();
             ce.target = b.TryCast<IEventHandler>();
             b.SendEvent(ce);
-            Log.LogInfo($"Panel en vivo: clic simulado en stats-button");
+            Log.LogInfo("Panel en vivo: clic simulado en stats-button");
         }
         catch (Exception e) { Log.LogWarning($"stats-button: {e.Message}"); }
     }
@@ -732,23 +731,22 @@ public static class LiveFeed
             string min = One(it);
             if (!min.Contains("'")) continue;               // sin minuto no es evento
             // Bloques con muchos iconos no son incidentes: se descartan
-            var icons0 = new List<string>(); IconClasses(blk, icons0);
+            var icons = new List<string>(); IconClasses(blk, icons);
             // More than five icon classes means a summary block rather than a single incident.
-            if (icons0.Count > 5) continue;
+            if (icons.Count > 5) continue;
             string p1 = One(FindName(blk, "Player1Name"));
             var p2El = FindName(blk, "Player2Name");
             string p2 = p2El != null && Shown(p2El) ? One(p2El) : "";
             // Away incidents are drawn mirrored, with row-direction-inverted on the IncidentTime's
             // parent.
             string lado = it.parent != null && it.parent.ClassListContains("row-direction-inverted") ? "V" : "L";
-            var icons = icons0;
             string ics = string.Join(" ", icons);
             // The same incident can show in more than one list on screen. Minute, player and icons
             // identify it.
             string key = min + "|" + p1 + "|" + ics;
             if (!done.Add(key)) continue;
             // Goles con goleador oficial: corrigen los de la barra
-            try { Reconciliar(min, lado=="V"?"V":"L", p1, p2, ics); } catch {}
+            try { Reconciliar(min, lado, p1, p2, ics); } catch {}
             if (ne++ > 0) eventos.Append(',');
             eventos.Append("{\"min\":").Append(J(min)).Append(",\"lado\":").Append(J(lado))
                    .Append(",\"jugador\":").Append(J(p1)).Append(",\"rel\":").Append(J(p2))
@@ -1147,7 +1145,7 @@ public static class LiveFeed
                     // Flechas: a quién pasa y cuánto mide cada una (leído por reflexión, Il2Cpp)
                     string paSt = "";
                     try {
-                        var pl = (ps as System.Collections.IEnumerable);
+                        var pl = ps as System.Collections.IEnumerable;
                         if (pl != null) { var pp2 = new List<string>();
                             foreach (var pa in pl) { if (pa==null) continue; var tt=pa.GetType(); object? ri=null, asc=null;
                                 try { ri=tt.GetProperty("ReceiverIndex")!.GetValue(pa); } catch{}
