@@ -597,10 +597,10 @@ public static class LiveFeed
             var nm = _press; _press = "";
             try
             {
-                var let = FindName(root, nm);
-                if (let != null)
+                var el = FindName(root, nm);
+                if (el != null)
                 {
-                    for (var p = let; p != null; p = p.parent)
+                    for (var p = el; p != null; p = p.parent)
                     {
                         var sb = p.TryCast<SIButton>();
                         if (sb != null) { sb.Submit(); Log.LogInfo($"press {nm}"); break; }
@@ -618,8 +618,8 @@ public static class LiveFeed
             _wantDump = false;
         }
 
-        var sb_bar = FindName(root, "scorebar");
-        if (sb_bar == null)
+        var scorebar = FindName(root, "scorebar");
+        if (scorebar == null)
         {
             DiscordTick(false, "", "", 0, 0, -1);
             VivoTick(false, "", "", 0, 0, -1);
@@ -627,13 +627,13 @@ public static class LiveFeed
             return;
         }
 
-        string reloj = One(FindName(sb_bar, "time"));
-        string cortoL = One(FindName(sb_bar, "ClubHomeTeamText"));
-        string cortoV = One(FindName(sb_bar, "ClubAwayTeamText"));
+        string reloj = One(FindName(scorebar, "time"));
+        string cortoL = One(FindName(scorebar, "ClubHomeTeamText"));
+        string cortoV = One(FindName(scorebar, "ClubAwayTeamText"));
 
         // Goles: los números sueltos del bloque time-bar
         var timeBar = new List<string>();
-        var tb = FindName(sb_bar, "time-bar");
+        var tb = FindName(scorebar, "time-bar");
         if (tb != null) Texts(tb, timeBar, false);
 
         var nums = new List<string>();
@@ -642,7 +642,7 @@ public static class LiveFeed
         int gv = nums.Count > 1 ? int.Parse(nums[1]) : 0;
 
         // Tiempo añadido: solo si el panel existe y se ve
-        var extraEl = FindName(sb_bar, "AdditionalTime");
+        var extraEl = FindName(scorebar, "AdditionalTime");
         string extra = extraEl != null && Shown(extraEl) ? One(extraEl) : "";
 
         double mins = ParseClock(reloj);
@@ -654,27 +654,27 @@ public static class LiveFeed
         if (abT != null) { var a = One(FindName(abT, "primary-text")); if (a != "") aw = a; }
 
         // Filas de estadísticas del panel
-        var open = new List<VisualElement>();
-        CollectClass(root, "tile-states-stats_row", open);
-        EnsureStatsOpen(root, open);
+        var rows = new List<VisualElement>();
+        CollectClass(root, "tile-states-stats_row", rows);
+        EnsureStatsOpen(root, rows);
         var seen = new HashSet<string>();
         var stats = new StringBuilder();
         var cur = new Dictionary<string, double[]>();
-        foreach (var row in open)
+        foreach (var row in rows)
         {
             var txts = new List<string>();
             Texts(row, txts, false);
             // A row needs at least a label and two values. The first text is the label, the second
             // the home value, the last the away value.
             if (txts.Count < 3) continue;
-            string l = txts[0], name = txts[1], r = txts[txts.Count - 1];
+            string label = txts[0], l = txts[1], r = txts[txts.Count - 1];
             // The same stat can appear in more than one tile. Rows are counted once per element
             // name and label.
-            if (!seen.Add(row.name + "|" + l)) continue;
+            if (!seen.Add(row.name + "|" + label)) continue;
             if (stats.Length > 0) stats.Append(',');
-            stats.Append("{\"id\":").Append(J(row.name)).Append(",\"label\":").Append(J(l))
-                 .Append(",\"l\":").Append(J(name)).Append(",\"r\":").Append(J(r)).Append('}');
-            double lv = ParseNum(name), rv = ParseNum(r);
+            stats.Append("{\"id\":").Append(J(row.name)).Append(",\"label\":").Append(J(label))
+                 .Append(",\"l\":").Append(J(l)).Append(",\"r\":").Append(J(r)).Append('}');
+            double lv = ParseNum(l), rv = ParseNum(r);
             // Only rows whose two values both parse go into the history. The JSON row is still
             // sent with the raw text.
             if (!double.IsNaN(lv) && !double.IsNaN(rv)) cur[row.name] = new[] { lv, rv };
@@ -769,7 +769,7 @@ public static class LiveFeed
         // Textos de cada página del carrusel inferior
         var cps = new StringBuilder(); var pgs = new List<VisualElement>();
         CollectClass(root, "carousel-page", pgs);
-        int np3 = 0;
+        int npg = 0;
         foreach (var pg in pgs)
         {
             var tx = new List<string>(); Texts(pg, tx, false);
@@ -780,7 +780,7 @@ public static class LiveFeed
                 // At most 81 texts per carousel page.
                 if (k++ > 80) break; if (arr.Length>0) arr.Append(','); arr.Append(J(t));
             }
-            if (np3++ > 0) cps.Append(',');
+            if (npg++ > 0) cps.Append(',');
             cps.Append("{\"name\":").Append(J(pg.name)).Append(",\"shown\":")
                .Append(Shown(pg) ? "true" : "false").Append(",\"texts\":[").Append(arr).Append("]}");
         }
@@ -891,13 +891,13 @@ public static class LiveFeed
             if (tx.Count < 2) continue;
             // The first text is the label, the last is the value. The away value comes from the
             // row with the same element name, and stays empty if there is none.
-            string name = tx[tx.Count - 1], r = "";
+            string l = tx[tx.Count - 1], r = "";
             for (int j = 0; j < da.childCount; j++) if (da[j].name == row.name)
                 { var tx2 = new List<string>(); Texts(da[j], tx2, false); if (tx2.Count > 0) r = tx2[tx2.Count - 1]; break; }
             if (no++ > 0) stats.Append(',');
             stats.Append("{\"id\":").Append(J(row.name)).Append(",\"label\":").Append(J(tx[0]))
-                 .Append(",\"l\":").Append(J(name)).Append(",\"r\":").Append(J(r)).Append('}');
-            double x = ParseNum(name), y = ParseNum(r);
+                 .Append(",\"l\":").Append(J(l)).Append(",\"r\":").Append(J(r)).Append('}');
+            double x = ParseNum(l), y = ParseNum(r);
             if (!double.IsNaN(x) && !double.IsNaN(y)) cur[row.name] = new[] { x, y };
         }
     }
@@ -1146,24 +1146,24 @@ public static class LiveFeed
                     string paSt = "";
                     try {
                         var pl = ps as System.Collections.IEnumerable;
-                        if (pl != null) { var pp2 = new List<string>();
+                        if (pl != null) { var flechas = new List<string>();
                             foreach (var pa in pl) { if (pa==null) continue; var tt=pa.GetType(); object? ri=null, asc=null;
                                 try { ri=tt.GetProperty("ReceiverIndex")!.GetValue(pa); } catch{}
                                 try { asc=tt.GetProperty("ArrowScale")!.GetValue(pa); } catch{}
-                                pp2.Add(((ri!=null)?ri.ToString():"")+":"+(asc is float f ? Num3(f):(asc?.ToString()??"")));}
-                            paSt = string.Join(" ", pp2); }
+                                flechas.Add(((ri!=null)?ri.ToString():"")+":"+(asc is float f ? Num3(f):(asc?.ToString()??"")));}
+                            paSt = string.Join(" ", flechas); }
                     } catch {}
                     // Passes as "receiver:scale" joined by spaces, then "~" and the icon scale.
                     // For example "3:0.5 7:1.2~0.8".
                     ps = paSt + (sc != null ? "~" + (sc is float g ? Num3(g) : (sc?.ToString()??"")) : "");
-                    var txs2 = new List<string>();
-                    var ve2 = el as VisualElement;
-                    if (ve2 != null) Texts(ve2, txs2, false);
+                    var txs = new List<string>();
+                    var ve = el as VisualElement;
+                    if (ve != null) Texts(ve, txs, false);
                     if (np++ > 0) ptsSb.Append(',');
                     ptsSb.Append("{\"pos\":").Append(J(pp?.ToString()))
                         .Append(",\"vis\":").Append(J(vv?.ToString()))
                         .Append(",\"pases\":").Append(J(ps?.ToString()))
-                        .Append(",\"textos\":").Append(J(string.Join("|", txs2))).Append('}');
+                        .Append(",\"textos\":").Append(J(string.Join("|", txs))).Append('}');
                 }
             }
             catch (Exception ex) { if (!_mapLogged) Log.LogWarning($"Mapas: {ex.Message}"); }
